@@ -1,0 +1,112 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using System;
+using System.Globalization;
+using System.IO.Compression;
+using System.Net.Http.Headers;
+using System.Security.Cryptography;
+using System.Text.Json;
+using Elbelio.ViewModels;
+using static Microsoft.Maui.Controls.VisualStateManager;
+
+namespace Elbelio;
+// -------------------- Converters --------------------
+
+public sealed class Base32Converter : global::Microsoft.Maui.Controls.IValueConverter
+{
+    public static readonly Base32Converter Instance = new();
+    public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) =>
+        value?.ToString()?.Normalize().ToUpperInvariant() ?? "";
+
+    public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+    {
+        return value?.ToString()?.Normalize().ToUpperInvariant() ?? "";
+    }
+}
+
+public sealed class HexConverter : global::Microsoft.Maui.Controls.IValueConverter
+{
+    public static readonly HexConverter Instance = new();
+
+    public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+    {
+        string s = (value?.ToString() ?? "").Normalize().ToUpperInvariant();
+        // Casing is upper before decoding, so lower-case hex typed by the user converts the same
+        // as upper-case.
+        return ElbelioStorage.HexToBytes(s);
+    }
+
+    public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+    {
+        // Aceita 64 hex chars → em Base32; ou se já estiver em Base32, retorna assim
+        string s = (value?.ToString() ?? "").Normalize().ToUpperInvariant();
+
+        // Only exactly 64 hex characters count as hex; any other text, including an empty string,
+        // passes through unchanged.
+        bool isHex = s.Length == 64 && s.All(Uri.IsHexDigit);
+        if (!isHex) return s; // presume Base32 pronta (esse converter não deve ser usado aqui normalmente)
+        var bytes = ElbelioStorage.HexToBytes(s);
+        // The Base32 shown has no padding, so the display differs from a padded encoding of the
+        // same bytes.
+        return ElbelioStorage.B32NoPad(bytes);
+    }
+}
+
+public static class Timeline
+{
+    public static DateTime GetNow() => DateTime.UtcNow;
+
+    /// <summary>
+    /// Unspecified values are taken as already UTC and not shifted, so a local time stored without
+    /// a kind keeps its clock reading.
+    /// </summary>
+    public static DateTime Normalize(DateTime dt)
+    {
+        if (dt.Kind == DateTimeKind.Utc) return dt;
+        if (dt.Kind == DateTimeKind.Local) return dt.ToUniversalTime();
+        // Unspecified: interpreta já como UTC
+        return DateTime.SpecifyKind(dt, DateTimeKind.Utc);
+    }
+}
+
+public class ElbelioSettings
+{
+    public string AuthType { get; set; } = AuthenticationService.LocalPassword; // se quiser padrão
+    public string Theme { get; set; } = ThemeService.System;
+    public string MotTheme { get; set; } = MotivationalService.Hide;
+    public bool VeyLongPassword { get; set; }
+    public SortOptions SortOption { get; set; } = SortOptions.Updateddes;
+
+    /// <summary>
+    /// Seconds of idle time before the vault locks; the default 180 is three minutes.
+    /// </summary>
+    public int AutoLockSeconds { get; set; } = 180;     // default
+    public bool ClipboardClear { get; set; } = true;  // default true
+    public int ClipboardClearSeconds { get; set; } = 30; // default 30s (alvo)
+    /// <summary>
+    /// The setter is private, so only MarkStaleSecretsForMigration can change this value, and it
+    /// can only set it to zero.
+    /// </summary>
+    public int MaxBackupBeforeStale { get; private set; } = 30;
+
+    // --- Clipboard: Excluir do histórico do Windows (Win+V) ---
+    // Default: DESLIGADO (preserva comportamento atual)
+    public bool ClipboardExcludeFromHistory { get; set; } = false;
+
+    public string? LastClonedRepoUrl { get; set; }
+    public string? LastClonedRepoName { get; set; }
+
+    /// <summary>
+    /// Unknown auth types fall back to the local password, and any theme other than Light or Dark
+    /// becomes System.
+    /// </summary>
+    public void NormalizeollValues()
+    {
+        if (!AuthenticationService.AuthMethods.Contains(AuthType))
+            AuthType = AuthenticationService.LocalPassword;
+
+        if (Theme != ThemeService.Light && Theme != ThemeService.Dark)
+            Theme = ThemeService.System;
+    }
+    public void MarkStaleSecretsForMigration() => MaxBackupBeforeStale = 0;
+}
