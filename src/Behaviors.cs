@@ -25,6 +25,7 @@ public partial class CarouselFocusOnIndexBehavior : Behavior<CarouselView>
     protected override void OnAttachedTo(CarouselView view)
     {
         base.OnAttachedTo(view);
+        _carousel = view;
         view.Loaded += OnViewLoaded;
         view.Unloaded += OnViewUnloaded;
     }
@@ -40,6 +41,38 @@ public partial class CarouselFocusOnIndexBehavior : Behavior<CarouselView>
 
     private void OnViewLoaded(object? sender, EventArgs e) => AttachUITree();
     private void OnViewUnloaded(object? sender, EventArgs e) => DetachUITree();
+
+    private CarouselView? _carousel;
+
+    private void AttachUITree()
+    {
+        if (_carousel == null) return;
+        _carousel.PositionChanged -= OnPositionChanged;
+        _carousel.PositionChanged += OnPositionChanged;
+        FocusCurrent();
+    }
+
+    private void DetachUITree()
+    {
+        if (_carousel != null) _carousel.PositionChanged -= OnPositionChanged;
+    }
+
+    private void OnPositionChanged(object? sender, PositionChangedEventArgs e) => FocusCurrent();
+
+    /// <summary>
+    /// CurrentItem is already updated when the position changes. Its view may not be realized
+    /// or focusable yet, so the focus is retried a few times.
+    /// </summary>
+    private void FocusCurrent(int attempt = 0)
+    {
+        if (_carousel == null) return;
+        var page = _carousel.VisibleViews.FirstOrDefault(v => v.BindingContext == _carousel.CurrentItem);
+        if ((page != null && FocusFirstEntry(page)) || attempt >= 3) return;
+        _carousel.Dispatcher.DispatchDelayed(TimeSpan.FromMilliseconds(100), () => FocusCurrent(attempt + 1));
+    }
+
+    internal static bool FocusFirstEntry(View view) =>
+        view.GetVisualTreeDescendants().OfType<Entry>().FirstOrDefault()?.Focus() == true;
 }
 
 public partial class FocusFirstEntryBehavior : Behavior<ContentView>
@@ -63,5 +96,38 @@ public partial class FocusFirstEntryBehavior : Behavior<ContentView>
         content.Unloaded -= OnViewUnloaded;
         UnsubscribeCarousel();
         base.OnDetachingFrom(content);
+    }
+
+    private ContentView? _content;
+
+    /// <summary>
+    /// Inside a carousel the content takes the focus whenever its item becomes current; outside
+    /// one it takes it once, when loaded.
+    /// </summary>
+    private void OnViewLoaded(object? sender, EventArgs e)
+    {
+        _content = sender as ContentView;
+        UnsubscribeCarousel();
+        Element? parent = _content?.Parent;
+        while (parent != null && parent is not CarouselView) parent = parent.Parent;
+        _carousel = parent as CarouselView;
+        if (_carousel != null) _carousel.PositionChanged += OnPositionChanged;
+        FocusIfCurrent();
+    }
+
+    private void OnViewUnloaded(object? sender, EventArgs e) => UnsubscribeCarousel();
+
+    private void UnsubscribeCarousel()
+    {
+        if (_carousel != null) _carousel.PositionChanged -= OnPositionChanged;
+        _carousel = null;
+    }
+
+    private void OnPositionChanged(object? sender, PositionChangedEventArgs e) => FocusIfCurrent();
+
+    private void FocusIfCurrent()
+    {
+        if (_content != null && (_carousel == null || _content.BindingContext == _carousel.CurrentItem))
+            CarouselFocusOnIndexBehavior.FocusFirstEntry(_content);
     }
 }

@@ -3,6 +3,7 @@ using Microsoft.Maui.LifecycleEvents;
 using Elbelio.Services;
 using Elbelio.ViewModels;
 using Elbelio.Views;
+using FrameworkElement = Microsoft.UI.Xaml.FrameworkElement;
 
 namespace Elbelio;
 
@@ -67,8 +68,8 @@ public static class MauiProgram
     {
         // The shared "Elbelio" key appends to the default mappers, so every Entry, Editor and
         // Picker gets the change without a custom control.
-        Microsoft.Maui.Handlers.EntryHandler.Mapper.AppendToMapping("Elbelio", (handler, _) => WinInput.Plain(handler.PlatformView));
-        Microsoft.Maui.Handlers.EditorHandler.Mapper.AppendToMapping("Elbelio", (handler, _) => WinInput.Plain(handler.PlatformView));
-        Microsoft.Maui.Handlers.PickerHandler.Mapper.AppendToMapping("Elbelio", (handler, _) => WinInput.Plain(handler.PlatformView));
+        Microsoft.Maui.Handlers.EntryHandler.Mapper.AppendToMapping("Elbelio", (handler, _) => WinInput.Plain(handler.PlatformView as FrameworkElement));
+        Microsoft.Maui.Handlers.EditorHandler.Mapper.AppendToMapping("Elbelio", (handler, _) => WinInput.Plain(handler.PlatformView as FrameworkElement));
+        Microsoft.Maui.Handlers.PickerHandler.Mapper.AppendToMapping("Elbelio", (handler, _) => WinInput.Plain(handler.PlatformView as FrameworkElement));
     }
 }

@@ -110,3 +110,49 @@ public class ElbelioSettings
     }
     public void MarkStaleSecretsForMigration() => MaxBackupBeforeStale = 0;
 }
+
+// -------------------- Settings values --------------------
+
+public static class AuthenticationService
+{
+    public const string LocalPassword = "LocalPassword";
+    public static readonly string[] AuthMethods = [LocalPassword];
+}
+
+public static class ThemeService
+{
+    public const string System = "System";
+    public const string Light = "Light";
+    public const string Dark = "Dark";
+}
+
+public static class MotivationalService
+{
+    public const string Hide = "Hide";
+}
+
+public static class ElbelioStorage
+{
+    public static byte[] HexToBytes(string hex) => Convert.FromHexString(hex);
+
+    /// <summary>Base32 (RFC 4648) without the trailing '=' padding.</summary>
+    public static string B32NoPad(byte[] data)
+    {
+        const string alphabet = "ABCDEFGHIJKLMNOPQRSTUVWXYZ234567";
+        var sb = new System.Text.StringBuilder((data.Length * 8 + 4) / 5);
+        int buffer = 0, bits = 0;
+        foreach (byte b in data)
+        {
+            buffer = (buffer << 8) | b;
+            bits += 8;
+            while (bits >= 5)
+            {
+                bits -= 5;
+                sb.Append(alphabet[(buffer >> bits) & 31]);
+            }
+        }
+        // The last group is padded with zero bits on the right.
+        if (bits > 0) sb.Append(alphabet[(buffer << (5 - bits)) & 31]);
+        return sb.ToString();
+    }
+}

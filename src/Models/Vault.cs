@@ -3,6 +3,73 @@ using System.Text.Json.Serialization;
 namespace Elbelio.Models;
 
 /// <summary>
+/// A vault record: its fields filled from a template, its folder and look.
+/// </summary>
+public class VaultItem
+{
+    public string Id { get; set; } = Guid.NewGuid().ToString("N");
+    public string TemplateId { get; set; } = "";
+    public string Title { get; set; } = "";
+    /// <summary>Own icon; "" follows the template's.</summary>
+    public string Icon { get; set; } = "";
+    /// <summary>Own colour; "" follows the template's.</summary>
+    public string Color { get; set; } = "";
+    /// <summary>The folder holding the item; "" is the top level.</summary>
+    public string FolderId { get; set; } = "";
+    /// <summary>Group name of older data, moved into a folder on load.</summary>
+    public string Group { get; set; } = "";
+    public string Notes { get; set; } = "";
+    public bool Favorite { get; set; }
+    /// <summary>Left out of the password check.</summary>
+    public bool SkipCheck { get; set; }
+    public List<VaultField> Fields { get; set; } = new();
+    public DateTime Created { get; set; }
+    public DateTime Updated { get; set; }
+}
+
+/// <summary>
+/// A folder of items; folders nest through ParentId ("" is the top level).
+/// </summary>
+public class VaultFolder
+{
+    public string Id { get; set; } = Guid.NewGuid().ToString("N");
+    public string Name { get; set; } = "";
+    public string ParentId { get; set; } = "";
+    public string Icon { get; set; } = "";
+    public string Color { get; set; } = "";
+    public DateTime Updated { get; set; }
+}
+
+/// <summary>
+/// A record type: the fields a new item starts with, and its look.
+/// </summary>
+public class ItemTemplate
+{
+    public string Id { get; set; } = Guid.NewGuid().ToString("N");
+    public string Name { get; set; } = "";
+    public string Icon { get; set; } = "";
+    public string Color { get; set; } = "";
+    public List<TemplateField> Fields { get; set; } = new();
+    public DateTime Updated { get; set; }
+
+    /// <summary>One of BuiltInTemplates, or a stored override of one.</summary>
+    [JsonIgnore]
+    public bool BuiltIn => BuiltInTemplates.IsBuiltIn(Id);
+}
+
+/// <summary>
+/// Argon2id parameters of a derived key.
+/// </summary>
+public class KdfParams
+{
+    /// <summary>Base64.</summary>
+    public string Salt { get; set; } = "";
+    public int MemoryKb { get; set; }
+    public int Iterations { get; set; }
+    public int Parallelism { get; set; }
+}
+
+/// <summary>
 /// One field of a vault item; secret fields also track change time and history.
 /// </summary>
 public class VaultField

@@ -2,7 +2,10 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls.Primitives;
 using Windows.Storage;
 using Windows.Storage.Streams;
+using CornerRadius = Microsoft.UI.Xaml.CornerRadius;
+using HorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment;
 using IOPath = System.IO.Path;
+using Thickness = Microsoft.UI.Xaml.Thickness;
 
 namespace Elbelio.Services;
 

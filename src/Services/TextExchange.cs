@@ -3,6 +3,12 @@ using Elbelio.Models;
 
 namespace Elbelio.Services;
 
+/// <summary>Запись из текста: путь папок, название и поля «подпись: значение» по порядку.</summary>
+public record TextRecord(List<string> Path, string Title, List<(string, string)> Fields);
+
+/// <summary>Итог приема текста.</summary>
+public record TextImportResult(int Added, int Skipped, int FoldersCreated);
+
 /// <summary>
 /// Простой обмен текстом. Одна запись — заголовок вида [/папка/…/название/],
 /// под ним поля «Подпись: значение». Папки — путь из записей через «/».

@@ -66,7 +66,7 @@ public partial class FieldEdit : ObservableObject
             Value = picked.ToString("dd.MM.yyyy");
     }
 
-    public bool IsDate => Type is FieldType.Date or FieldType.Datetime;
+    public bool IsDate => Type is FieldType.Date or FieldType.ValidUntil;
 
     /// <summary>Состояние флажка по значению.</summary>
     public bool IsChecked

@@ -6,9 +6,6 @@ using Elbelio.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
-public class ColorChoice { public string Hex { get; init; } = "#000000"; public bool IsSelected { get; set; } }
-public class IconChoice { public string Glyph { get; init; } = ""; public bool IsSelected { get; set; } }
-
 /// <summary>Creating/modifying a folder. You can specify a name, an icon (from a list prepared in advance,
 /// or from the full library), and colour.</summary>
 public partial class FolderEditViewModel : ObservableObject, IQueryAttributable

@@ -59,26 +59,93 @@ public partial class EditPage : ContentPage
         return CreateFieldRow(icon, label, check, null, menu);
     });
 
-    // Linha de campo de escolha
-    static DataTemplate CreateChoiceFieldTemplate() => new(() =>
+    /// <summary>
+    /// Builds one card per choice field: a header row with the type icon and label, the menu button
+    /// at the right of that row, and below them the picker spanning both columns.
+    /// </summary>
+    private DataTemplate CreateChoiceFieldTemplate() => new DataTemplate(() =>
     {
-        var menu = new Button();
-        menu.SetBinding(Button.CommandProperty, new Binding(nameof(FieldEdit.MenuCommand)));
+        var typeIcon = new Label
+        {
+            Style = FindResource("Glyph") as Style,
+            FontSize = 16
+        };
+        typeIcon.SetBinding(Label.TextProperty, new Binding("TypeIcon"));
+        typeIcon.SetAppTheme(Label.TextColorProperty, FindResource("PrimaryLight"), FindResource("PrimaryDark"));
 
-        var picker = new Picker();
-        picker.SetBinding(Picker.ItemsSourceProperty, new Binding(nameof(FieldEdit.Options)));
-        // The chosen value binds both ways to ChoiceValue, so it must match one of the Options
-        // items to show as selected.
-        picker.SetBinding(Picker.SelectedItemProperty, new Binding(nameof(FieldEdit.ChoiceValue), BindingMode.TwoWay));
+        var fieldLabel = new Label
+        {
+            FontFamily = "OpenSansSemibold",
+            FontSize = 13,
+            VerticalOptions = LayoutOptions.Center
+        };
+        fieldLabel.SetBinding(Label.TextProperty, new Binding("Label"));
+        fieldLabel.SetAppTheme(Label.TextColorProperty, FindResource("PrimaryLight"), FindResource("PrimaryDark"));
 
-        var icon = new Label();
-        icon.SetBinding(Label.TextProperty, new Binding(nameof(FieldEdit.TypeIcon)));
+        var header = new HorizontalStackLayout
+        {
+            Spacing = 6,
+            VerticalOptions = LayoutOptions.Center,
+            Children = { typeIcon, fieldLabel }
+        };
 
-        var label = new Entry();
-        label.SetBinding(Entry.TextProperty, new Binding(nameof(FieldEdit.Label), BindingMode.TwoWay));
+        var menuButton = new Button
+        {
+            Style = FindResource("IconButtonMuted") as Style,
+            Text = "\uE5D4"
+        };
+        // Column 1 is sized Auto, so the button keeps its own width while the header takes the
+        // Star column.
+        Grid.SetColumn(menuButton, 1);
+        menuButton.SetBinding(Button.CommandProperty, new Binding("MenuCommand"));
 
-        return CreateFieldRow(icon, label, picker, null, menu);
+        var picker = new Picker
+        {
+            Margin = new Thickness(0, 0, 12, 0),
+            Title = "Выберите значение"
+        };
+        Grid.SetRow(picker, 1);
+        Grid.SetColumnSpan(picker, 2);
+        picker.SetBinding(Picker.ItemsSourceProperty, new Binding("Options"));
+        // SelectedItem binds to ChoiceValue, so the value has to match an entry in Options or no
+        // item shows as selected.
+        picker.SetBinding(Picker.SelectedItemProperty, new Binding("ChoiceValue"));
+
+        var grid = new Grid
+        {
+            RowDefinitions =
+            {
+                new RowDefinition(GridLength.Auto),
+                new RowDefinition(GridLength.Auto)
+            },
+            ColumnDefinitions =
+            {
+                new ColumnDefinition(GridLength.Star),
+                new ColumnDefinition(GridLength.Auto)
+            },
+            Children = { header, menuButton, picker }
+        };
+
+        return new Border
+        {
+            Style = FindResource("Card") as Style,
+            Padding = new Thickness(16, 8, 4, 4),
+            Content = grid
+        };
     });
+
+    /// <summary>
+    /// Looks in the page's resources first, then the application's, and returns null if the key is
+    /// in neither; the "as Style" casts then also yield null.
+    /// </summary>
+    private object FindResource(string key)
+    {
+        if (Resources.TryGetValue(key, out var value))
+            return value;
+        if (Application.Current != null && Application.Current.Resources.TryGetValue(key, out value))
+            return value;
+        return null;
+    }
 
     // Linha de informação do tipo e das opções
     static View CreateOptionsInfo(IValueConverter? optionsConverter)
@@ -152,5 +219,80 @@ public partial class EditPage : ContentPage
             grid.Add(action, 3);
         grid.Add(menu, 4);
         return grid;
+    }
+
+    private sealed partial class ee {
+        /// <summary>The page whose resources the card looks up first.</summary>
+        internal EditPage __root;
+
+        internal object cdc() {
+            var card = new Border {
+                Style = (Style)FindResource("Card"),
+                Padding = new Thickness(16d, 10d, 4d, 10d)
+            };
+
+            var grid = new Grid {
+                ColumnDefinitions = new ColumnDefinitionCollection(
+                    new ColumnDefinition(GridLength.Auto),
+                    new ColumnDefinition(GridLength.Star),
+                    new ColumnDefinition(GridLength.Auto)),
+                ColumnSpacing = 14d
+            };
+
+            var icon = new Label {
+                Style = (Style)FindResource("Glyph"),
+                FontSize = 22d
+            };
+            icon.SetBinding(Label.TextProperty, new Binding("TypeIcon"));
+            icon.SetAppTheme(Label.TextColorProperty, FindResource("PrimaryLight"), FindResource("PrimaryDark"));
+            grid.Children.Add(icon);
+
+            var texts = new VerticalStackLayout {
+                VerticalOptions = LayoutOptions.Center
+            };
+            Grid.SetColumn(texts, 1);
+
+            var title = new Label {
+                Style = (Style)FindResource("Title")
+            };
+            title.SetBinding(Label.TextProperty, new Binding("Label"));
+            texts.Children.Add(title);
+
+            var typeInfo = new Label {
+                Style = (Style)FindResource("Caption")
+            };
+            typeInfo.SetBinding(Label.TextProperty, new Binding("TypeInfo"));
+            texts.Children.Add(typeInfo);
+
+            var options = new Label {
+                Style = (Style)FindResource("Caption")
+            };
+            options.SetBinding(Label.TextProperty, new Binding("OptionsText"));
+            options.SetBinding(VisualElement.IsVisibleProperty,
+                new Binding("OptionsText", converter: (IValueConverter)FindResource("NotEmpty")));
+            texts.Children.Add(options);
+
+            grid.Children.Add(texts);
+
+            var menu = new Button {
+                Style = (Style)FindResource("IconButtonMuted"),
+                Text = "\uE5D4"
+            };
+            Grid.SetColumn(menu, 2);
+            menu.SetBinding(Button.CommandProperty, new Binding("MenuCommand"));
+            grid.Children.Add(menu);
+
+            card.Content = grid;
+            return card;
+        }
+
+        private object FindResource(string key) {
+            object value;
+            if (__root != null && __root.Resources.TryGetValue(key, out value))
+                return value;
+            if (Application.Current != null && Application.Current.Resources.TryGetValue(key, out value))
+                return value;
+            return null;
+        }
     }
 }
