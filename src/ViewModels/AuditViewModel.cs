@@ -336,8 +336,8 @@ public partial class AuditViewModel : ObservableObject, IQueryAttributable
                 async () => await ApplyReplace(g, pwd));
         }
         // Clearing the query stops the same "generated" value from being applied again when the
-        // page is next navigated to.
-        query.Clear();
+        // page is next navigated to; single-use parameters are read-only and never come again.
+        if (!query.IsReadOnly) query.Clear();
     }
 
     async Task ApplyReplace(AuditGroup g, string pwd)

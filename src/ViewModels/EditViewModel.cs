@@ -446,6 +446,7 @@ public partial class EditViewModel : ObservableObject, IQueryAttributable
         // navigation choice below relies on.
         var item = this.item ?? new VaultItem { TemplateId = templateId };
         item.Title = Name;
+        item.TemplateId = templateId;
         item.Icon = Icon;
         item.Color = ColorHex;
         item.FolderId = FolderId;

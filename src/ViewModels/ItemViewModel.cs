@@ -195,8 +195,10 @@ public partial class ItemViewModel : ObservableObject, IQueryAttributable
                 break;
             case "Создать копию здесь":
                 var copy = vault.CopyItem(item, item.FolderId);
-                // Replaces this screen with the copy instead of stacking a second detail page.
+                // Shows the copy on this screen instead of stacking a second detail page: Shell keeps
+                // the page of the same route and only hands it the new id, so the copy is loaded here.
                 await Shell.Current.GoToAsync("../item?id=" + copy.Id);
+                Load();
                 break;
             case "Удалить":
                 await Delete();
