@@ -67,11 +67,11 @@ public partial class EditPage : ContentPage
     {
         var typeIcon = new Label
         {
-            Style = FindResource("Glyph") as Style,
+            Style = LookupResource("Glyph") as Style,
             FontSize = 16
         };
         typeIcon.SetBinding(Label.TextProperty, new Binding("TypeIcon"));
-        typeIcon.SetAppTheme(Label.TextColorProperty, FindResource("PrimaryLight"), FindResource("PrimaryDark"));
+        typeIcon.SetAppTheme(Label.TextColorProperty, LookupResource("PrimaryLight"), LookupResource("PrimaryDark"));
 
         var fieldLabel = new Label
         {
@@ -80,7 +80,7 @@ public partial class EditPage : ContentPage
             VerticalOptions = LayoutOptions.Center
         };
         fieldLabel.SetBinding(Label.TextProperty, new Binding("Label"));
-        fieldLabel.SetAppTheme(Label.TextColorProperty, FindResource("PrimaryLight"), FindResource("PrimaryDark"));
+        fieldLabel.SetAppTheme(Label.TextColorProperty, LookupResource("PrimaryLight"), LookupResource("PrimaryDark"));
 
         var header = new HorizontalStackLayout
         {
@@ -91,7 +91,7 @@ public partial class EditPage : ContentPage
 
         var menuButton = new Button
         {
-            Style = FindResource("IconButtonMuted") as Style,
+            Style = LookupResource("IconButtonMuted") as Style,
             Text = "\uE5D4"
         };
         // Column 1 is sized Auto, so the button keeps its own width while the header takes the
@@ -128,24 +128,11 @@ public partial class EditPage : ContentPage
 
         return new Border
         {
-            Style = FindResource("Card") as Style,
+            Style = LookupResource("Card") as Style,
             Padding = new Thickness(16, 8, 4, 4),
             Content = grid
         };
     });
-
-    /// <summary>
-    /// Looks in the page's resources first, then the application's, and returns null if the key is
-    /// in neither; the "as Style" casts then also yield null.
-    /// </summary>
-    private object FindResource(string key)
-    {
-        if (Resources.TryGetValue(key, out var value))
-            return value;
-        if (Application.Current != null && Application.Current.Resources.TryGetValue(key, out value))
-            return value;
-        return null;
-    }
 
     // Linha de informação do tipo e das opções
     static View CreateOptionsInfo(IValueConverter? optionsConverter)
@@ -286,13 +273,6 @@ public partial class EditPage : ContentPage
             return card;
         }
 
-        private object FindResource(string key) {
-            object value;
-            if (__root != null && __root.Resources.TryGetValue(key, out value))
-                return value;
-            if (Application.Current != null && Application.Current.Resources.TryGetValue(key, out value))
-                return value;
-            return null;
-        }
+        private object FindResource(string key) => __root.LookupResource(key);
     }
 }

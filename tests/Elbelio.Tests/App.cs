@@ -1,6 +1,8 @@
 using Elbelio.Host;
+using Elbelio.Services;
 using Elbelio.ViewModels;
 using Elbelio.Views;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Elbelio.Tests;
 
@@ -39,6 +41,8 @@ public static class App
         host.Run(() => unlock.UnlockCommand.ExecuteAsync(null));
         return host;
     }
+
+    public static VaultService Vault(HeadlessHost host) => host.Services.GetRequiredService<VaultService>();
 
     public static T Vm<T>(HeadlessHost host) => (T)host.Page!.BindingContext;
 

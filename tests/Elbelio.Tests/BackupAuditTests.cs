@@ -8,8 +8,6 @@ namespace Elbelio.Tests;
 
 public class BackupAuditTests
 {
-    static VaultService Vault(HeadlessHost host) => host.Services.GetRequiredService<VaultService>();
-
     static VaultItem Login(string title, string password, string? id = null) => new()
     {
         Id = id ?? Guid.NewGuid().ToString("N"), TemplateId = "login", Title = title,
@@ -18,7 +16,7 @@ public class BackupAuditTests
 
     static void Seed(HeadlessHost host, params VaultItem[] items)
     {
-        foreach (var item in items) Vault(host).SaveItem(item);
+        foreach (var item in items) App.Vault(host).SaveItem(item);
     }
 
     [Fact]
@@ -59,8 +57,8 @@ public class BackupAuditTests
         import.ImportPassword = "backup-pass";
         host.Run(() => import.ImportCommand.ExecuteAsync(null));
         Assert.Equal("Восстановление: Добавлено: 1\nОбновлено: 1\nБез изменений: 1", host.Shown[^1]);
-        Assert.Equal("new-mail-pass", Vault(host).GetItem("mail")!.Fields[0].Value);
-        Assert.Equal(3, Vault(host).Items.Count);
+        Assert.Equal("new-mail-pass", App.Vault(host).GetItem("mail")!.Fields[0].Value);
+        Assert.Equal(3, App.Vault(host).Items.Count);
 
         var text = Path.Combine(App.NewFolder(), "notes.txt");
         File.WriteAllText(text, "not a backup");
@@ -80,7 +78,7 @@ public class BackupAuditTests
         var file = Path.Combine(App.NewFolder(), "open.txt");
         using (var a = App.Created())
         {
-            var work = Vault(a).EnsureFolder("", "Работа");
+            var work = App.Vault(a).EnsureFolder("", "Работа");
             var mail = Login("Почта", "mail-pass");
             mail.FolderId = work.Id;
             mail.Notes = "первая строка\nвторая строка";
@@ -111,10 +109,10 @@ public class BackupAuditTests
             host.Run(() => import.ImportTextCommand.ExecuteAsync(null));
             Assert.StartsWith("Импорт завершен: " + result, host.Shown[^1]);
         }
-        var router = Vault(host).Items.Single(i => i.Title == "Роутер");
-        Assert.Equal("Дом", Vault(host).GetFolder(router.FolderId)!.Name);
+        var router = App.Vault(host).Items.Single(i => i.Title == "Роутер");
+        Assert.Equal("Дом", App.Vault(host).GetFolder(router.FolderId)!.Name);
         Assert.Equal(("Пароль", "секрет", FieldType.Password), (router.Fields[1].Label, router.Fields[1].Value, router.Fields[1].Type));
-        Assert.Equal("первая строка\nвторая строка", Vault(host).Items.Single(i => i.Title == "Почта").Notes);
+        Assert.Equal("первая строка\nвторая строка", App.Vault(host).Items.Single(i => i.Title == "Почта").Notes);
     }
 
     /// <summary>Pumps the main thread until work started in the background shows.</summary>
@@ -174,7 +172,7 @@ public class BackupAuditTests
         backup.ImportPassword = App.Master;
         host.Run(() => backup.ImportCommand.ExecuteAsync(null));
         Assert.Equal("Восстановление: Добавлено: 1\nОбновлено: 0\nБез изменений: 0", host.Shown[^1]);
-        Assert.Equal("Почта", Vault(host).Items.Single().Title);
+        Assert.Equal("Почта", App.Vault(host).Items.Single().Title);
     }
 
     [Fact]
@@ -190,19 +188,19 @@ public class BackupAuditTests
         vm.Load(); // as when the page appears again
         Until(host, () => vm.AutoCopies.SingleOrDefault()?.Title == "01.03.2024 09:00");
         var row = vm.AutoCopies[0];
-        Vault(host).DeleteItem(Vault(host).Items.Single(i => i.Title == "Банк").Id);
+        App.Vault(host).DeleteItem(App.Vault(host).Items.Single(i => i.Title == "Банк").Id);
         Seed(host, Login("Форум", "forum-pass"));
 
         host.Answers.Enqueue("Восстановить: добавить недостающее");
         host.Run(() => vm.AutoCopyTappedCommand.ExecuteAsync(row));
         Assert.Equal("Восстановление: Добавлено: 1\nОбновлено: 0\nБез изменений: 1", host.Shown[^1]);
-        Assert.Equal(3, Vault(host).Items.Count);
+        Assert.Equal(3, App.Vault(host).Items.Count);
 
         host.Answers.Enqueue("Восстановить: заменить все данные");
         host.Answers.Enqueue("Заменить");
         host.Run(() => vm.AutoCopyTappedCommand.ExecuteAsync(row));
         Assert.Equal("Восстановление: Данные заменены копией от 01.03.2024 09:00.\nЗаписей: 2", host.Shown[^1]);
-        Assert.Equal(["Банк", "Почта"], Vault(host).Items.Select(i => i.Title).Order());
+        Assert.Equal(["Банк", "Почта"], App.Vault(host).Items.Select(i => i.Title).Order());
         Assert.Equal(2, vm.AutoCopies.Count); // the state before the replace was saved first
 
         var saved = Path.Combine(App.NewFolder(), "elsewhere.elbelio");
@@ -267,7 +265,7 @@ public class BackupAuditTests
         host.Answers.Enqueue("Заменить");
         host.Run(() => generator.UseCommand.ExecuteAsync(null));
         Until(host, () => vm.Rows.Single().Group!.Value == generator.Password);
-        var bank = Vault(host).Items.Single(i => i.Title == "Банк");
+        var bank = App.Vault(host).Items.Single(i => i.Title == "Банк");
         Assert.Equal(Shared, bank.Fields[0].History![0].Value);
 
         host.Answers.Enqueue("Ввести вручную");
@@ -276,7 +274,7 @@ public class BackupAuditTests
         host.Answers.Enqueue("Заменить");
         host.Run(() => vm.ReplaceCommand.ExecuteAsync(vm.Rows.Single()));
         Assert.StartsWith("Слабый пароль: ", host.Asked[^2]);
-        Assert.Equal(["qwerty", "qwerty"], Vault(host).Items.Where(i => i.Title is "Банк" or "Магазин").Select(i => i.Fields[0].Value));
+        Assert.Equal(["qwerty", "qwerty"], App.Vault(host).Items.Where(i => i.Title is "Банк" or "Магазин").Select(i => i.Fields[0].Value));
         Assert.Equal(generator.Password, bank.Fields[0].History![0].Value);
         Assert.Equal(4, vm.Tabs[0].Count);
 

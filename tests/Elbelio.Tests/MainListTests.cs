@@ -9,19 +9,17 @@ namespace Elbelio.Tests;
 
 public class MainListTests
 {
-    static VaultService Vault(HeadlessHost host) => host.Services.GetRequiredService<VaultService>();
-
     /// <summary>Saves an item as the edit page does and shows the list again.</summary>
     static VaultItem Item(HeadlessHost host, string title, string folder = "", bool favorite = false,
         string template = BuiltInTemplates.NoteId, string notes = "", params VaultField[] fields)
     {
         var item = new VaultItem { Title = title, FolderId = folder, Favorite = favorite, TemplateId = template, Notes = notes, Fields = [.. fields] };
-        Vault(host).SaveItem(item);
+        App.Vault(host).SaveItem(item);
         App.Vm<MainViewModel>(host).Refresh();
         return item;
     }
 
-    static VaultFolder Folder(HeadlessHost host, string name, string parent = "") => Vault(host).EnsureFolder(parent, name);
+    static VaultFolder Folder(HeadlessHost host, string name, string parent = "") => App.Vault(host).EnsureFolder(parent, name);
 
     static string[] Titles(MainViewModel vm) => vm.Rows.Select(r => r.Title).ToArray();
 
@@ -127,7 +125,7 @@ public class MainListTests
 
         host.Run(() => edit.SaveCommand.ExecuteAsync(null));
         Assert.IsType<MainPage>(host.Page);
-        var folder = Vault(host).Folders.Single();
+        var folder = App.Vault(host).Folders.Single();
         Assert.Equal(("Банки", glyph, color.Hex), (folder.Name, folder.Icon, folder.Color));
         var row = Row(vm, "Банки");
         Assert.Equal((glyph, color.Color), (row.Icon, row.Color));
@@ -162,7 +160,7 @@ public class MainListTests
         picker.Open(home.Id);
         host.Answers.Enqueue("Архив");
         host.Run(() => picker.NewFolderCommand.ExecuteAsync(null));
-        var archive = Vault(host).Folders.Single(f => f.Name == "Архив");
+        var archive = App.Vault(host).Folders.Single(f => f.Name == "Архив");
         Assert.Equal((home.Id, archive.Id), (archive.ParentId, picker.Current));
         host.Run(() => picker.ChooseCommand.ExecuteAsync(null));
         host.Run(() => move);
@@ -173,13 +171,13 @@ public class MainListTests
         host.Answers.Enqueue("Перенести содержимое на уровень выше");
         host.Answers.Enqueue("Отмена");
         host.Run(() => vm.FolderMenuCommand.ExecuteAsync(null));
-        Assert.NotNull(Vault(host).GetFolder(work.Id));
+        Assert.NotNull(App.Vault(host).GetFolder(work.Id));
 
         host.Answers.Enqueue("Удалить группу");
         host.Answers.Enqueue("Перенести содержимое на уровень выше");
         host.Answers.Enqueue("Удалить");
         host.Run(() => vm.FolderMenuCommand.ExecuteAsync(null));
-        Assert.Null(Vault(host).GetFolder(work.Id));
+        Assert.Null(App.Vault(host).GetFolder(work.Id));
         Assert.Equal(archive.Id, mail.FolderId);
         Assert.Equal("Архив", vm.Title);
         Assert.Equal(["Проекты", "Почта"], Titles(vm));
@@ -190,8 +188,8 @@ public class MainListTests
         host.Answers.Enqueue("Удалить");
         host.Run(() => vm.FolderMenuCommand.ExecuteAsync(null));
         Assert.Contains(host.Asked, q => q.Contains("Будет удалено групп: 1, записей: 1."));
-        Assert.Empty(Vault(host).Folders);
-        Assert.Empty(Vault(host).Items);
+        Assert.Empty(App.Vault(host).Folders);
+        Assert.Empty(App.Vault(host).Items);
         Assert.Equal("Хранилище пусто", vm.Summary);
     }
 
@@ -214,7 +212,7 @@ public class MainListTests
         host.Run(() => move);
         Assert.Contains("Перемещено: 2", host.Shown);
         Assert.False(vm.IsSelecting);
-        Assert.All(Vault(host).Items, i => Assert.Equal(box.Id, i.FolderId));
+        Assert.All(App.Vault(host).Items, i => Assert.Equal(box.Id, i.FolderId));
 
         host.Run(() => vm.RowTapped(Row(vm, "Ящик")));
         host.Answers.Enqueue("Выбрать несколько");
@@ -231,7 +229,7 @@ public class MainListTests
         picker.Open("");
         host.Run(() => picker.ChooseCommand.ExecuteAsync(null));
         host.Run(() => move);
-        Assert.Single(Vault(host).Items, i => i.Title == "Код" && i.FolderId == "");
+        Assert.Single(App.Vault(host).Items, i => i.Title == "Код" && i.FolderId == "");
 
         vm.RowLongPressed(Row(vm, "Билет (копия)"));
         host.Run(() => vm.RowTapped(Row(vm, "Код (копия)")));

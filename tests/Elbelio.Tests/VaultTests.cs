@@ -12,7 +12,6 @@ public class VaultTests
 {
     const string NewMaster = "Staple-Orbit-Lantern-47";
 
-    static VaultService Vault(HeadlessHost host) => host.Services.GetRequiredService<VaultService>();
 
     static T View<T>(HeadlessHost host, Func<T, bool> match) where T : Element =>
         host.Page!.GetVisualTreeDescendants().OfType<T>().Single(match);
@@ -72,7 +71,7 @@ public class VaultTests
         host.Answers.Enqueue("Не сейчас");
         host.Run(() => setup.CreateCommand.ExecuteAsync(null));
         Assert.IsType<MainPage>(host.Page);
-        Assert.True(Vault(host).IsUnlocked);
+        Assert.True(App.Vault(host).IsUnlocked);
         Assert.True(File.Exists(Path.Combine(host.DataFolder, "vault.db")));
     }
 
@@ -99,7 +98,7 @@ public class VaultTests
         Assert.StartsWith("Слишком много попыток. Подождите", vm.Error);
         PassTime(folder, TimeSpan.FromSeconds(25));
         Wait(again, 1.1);
-        Assert.Equal(VaultService.LockoutText(Vault(again).LockoutLeft()), vm.Error);
+        Assert.Equal(VaultService.LockoutText(App.Vault(again).LockoutLeft()), vm.Error);
         Assert.False(View<Button>(again, b => b.Text == "Unlock").IsEnabled);
         PassTime(folder, TimeSpan.FromSeconds(5));
         Wait(again, 1.1);
@@ -114,7 +113,7 @@ public class VaultTests
     public void LockAndAutoLockOnStop()
     {
         using var host = App.Created();
-        var vault = Vault(host);
+        var vault = App.Vault(host);
         App.Vm<MainViewModel>(host).LockCommand.Execute(null);
         host.Pump();
         Assert.IsType<UnlockPage>(host.Page);
@@ -155,7 +154,7 @@ public class VaultTests
         var folder = App.NewFolder();
         using (var host = App.Created(folder))
         {
-            Vault(host).SaveItem(new VaultItem
+            App.Vault(host).SaveItem(new VaultItem
             {
                 Title = "Почта",
                 Fields = [new VaultField { Label = "Пароль", Type = FieldType.Password, Value = "mail-secret" }],
@@ -176,7 +175,7 @@ public class VaultTests
         Assert.Equal("Неверный пароль", Enter(again, App.Master).Error);
         Enter(again, NewMaster);
         Assert.IsType<MainPage>(again.Page);
-        Assert.Equal("mail-secret", Vault(again).Items.Single(i => i.Title == "Почта").Fields[0].Value);
+        Assert.Equal("mail-secret", App.Vault(again).Items.Single(i => i.Title == "Почта").Fields[0].Value);
     }
 
     [Fact]
@@ -215,7 +214,7 @@ public class VaultTests
             host.Answers.Enqueue("Включить");
             host.Run(() => setup.CreateCommand.ExecuteAsync(null));
             Assert.Contains(host.Asked, q => q.Contains("Вход через Windows Hello"));
-            Assert.NotNull(Vault(host).BioBlob);
+            Assert.NotNull(App.Vault(host).BioBlob);
         }
 
         using (var host = App.Start(folder))
@@ -243,7 +242,7 @@ public class VaultTests
             var settings = App.Go<SettingsViewModel>(host, "settings");
             settings.BioEnabled = false;
             host.Pump();
-            Assert.Null(Vault(host).BioBlob);
+            Assert.Null(App.Vault(host).BioBlob);
             host.Run(() => settings.BackCommand.ExecuteAsync(null));
             App.Vm<MainViewModel>(host).LockCommand.Execute(null);
             Wait(host, 0.5);
@@ -251,7 +250,7 @@ public class VaultTests
             Enter(host, App.Master);
             App.Go<SettingsViewModel>(host, "settings").BioEnabled = true;
             host.Pump();
-            Assert.NotNull(Vault(host).BioBlob);
+            Assert.NotNull(App.Vault(host).BioBlob);
         }
 
         Windows.Security.Credentials.KeyCredentialManager.DeleteAsync("Elbelio");
@@ -260,7 +259,7 @@ public class VaultTests
         Wait(last, 0.5);
         Assert.Contains(last.Shown, s => s.Contains("Windows Hello") && s.Contains("отключен"));
         Assert.False(vm.ShowBio);
-        Assert.Null(Vault(last).BioBlob);
+        Assert.Null(App.Vault(last).BioBlob);
         Enter(last, App.Master);
         Assert.IsType<MainPage>(last.Page);
     }
