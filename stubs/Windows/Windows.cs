@@ -39,34 +39,31 @@ namespace Windows.ApplicationModel.DataTransfer
 
     public class ClipboardContentOptions
     {
-        public bool IsAllowedInHistory { get; set; } = true;
-        public bool IsRoamable { get; set; } = true;
+        public bool IsAllowedInHistory { get; set; }
+        public bool IsRoamable { get; set; }
     }
 
     /// <summary>What the clipboard holds, read back.</summary>
     public class DataPackageView
     {
-        internal DataPackageView(string? text, ClipboardContentOptions options) => (this.text, Options) = (text, options);
+        internal DataPackageView(string? text) => this.text = text;
 
         private readonly string? text;
-
-        /// <summary>Stand-in only: the options the content was set with (Windows keeps them for its history and cloud clipboard).</summary>
-        public ClipboardContentOptions Options { get; }
 
         public Task<string> GetTextAsync() =>
             text != null ? Task.FromResult(text) : Task.FromException<string>(new InvalidOperationException("The clipboard holds no text."));
     }
 
-    /// <summary>The clipboard keeps the last content set, with its options.</summary>
+    /// <summary>The clipboard keeps the last text set.</summary>
     public static class Clipboard
     {
-        private static DataPackageView content = new(null, new ClipboardContentOptions());
+        private static DataPackageView content = new(null);
 
         public static void SetContent(DataPackage? package) => SetContentWithOptions(package, null);
 
         public static bool SetContentWithOptions(DataPackage? package, ClipboardContentOptions? options)
         {
-            content = new DataPackageView(package?.Text, options ?? new ClipboardContentOptions());
+            content = new DataPackageView(package?.Text);
             return true;
         }
 

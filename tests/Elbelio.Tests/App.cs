@@ -33,11 +33,11 @@ public static class App
     }
 
     /// <summary>Unlocks a vault made earlier in the folder with the master password.</summary>
-    public static HeadlessHost Unlocked(string folder, string password = Master)
+    public static HeadlessHost Unlocked(string folder)
     {
         var host = Start(folder);
         var unlock = Vm<UnlockViewModel>(host);
-        unlock.Password = password;
+        unlock.Password = Master;
         host.Run(() => unlock.UnlockCommand.ExecuteAsync(null));
         return host;
     }

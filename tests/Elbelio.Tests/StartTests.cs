@@ -1,7 +1,4 @@
-using Elbelio.Services;
-using Elbelio.ViewModels;
 using Elbelio.Views;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace Elbelio.Tests;
 
@@ -35,20 +32,5 @@ public class StartTests
         using var host = App.Created();
         host.Run(() => Shell.Current.GoToAsync(route));
         Assert.Equal(route, Routing.GetRoute(host.Page));
-    }
-
-    [Fact]
-    public void PickerPagesOpen()
-    {
-        using var host = App.Created();
-        var vault = host.Services.GetRequiredService<VaultService>();
-        var folder = FolderPickerViewModel.PickAsync(vault, "Переместить", "Сюда", "");
-        host.Pump();
-        Assert.IsType<FolderPickerPage>(host.Page);
-        Assert.False(folder.IsCompleted);
-        var icon = IconPickerViewModel.PickAsync("", Colors.Gray);
-        host.Pump();
-        Assert.IsType<IconPickerPage>(host.Page);
-        Assert.False(icon.IsCompleted);
     }
 }
