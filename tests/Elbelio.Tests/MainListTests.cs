@@ -61,6 +61,11 @@ public class MainListTests
         Assert.Equal(["Сбер"], Titles(vm));
         Assert.Equal(["Главная", "Банки", "Карты"], vm.Crumbs.Select(c => c.Name));
         Assert.True(vm.Crumbs[2].IsLast);
+        // The crumb bar has its own row below both headers; search, banner, list and add button follow it.
+        var crumbs = host.Page!.FindByName<ScrollView>("CrumbScroll");
+        var grid = (Grid)crumbs.Parent;
+        Assert.True(crumbs.IsVisible);
+        Assert.Equal([0, 0, 1, 2, 3, 4, 5], grid.Children.Select(c => grid.GetRow(c)));
 
         vm.OpenCrumbCommand.Execute(vm.Crumbs[1]);
         Assert.Equal(["Карты"], Titles(vm));
