@@ -46,6 +46,7 @@ public sealed class HeadlessHost : IDisposable
         Install(typeof(AppInfo), "SetCurrent", new HostAppInfo());
         HostHook.Ask = (kind, text) => Ask(kind + ": " + text);
         HostHook.Show = Show;
+        HostHook.Folder = DataFolder;
     }
 
     public string DataFolder { get; }

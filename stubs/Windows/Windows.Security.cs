@@ -1,8 +1,9 @@
 // Stand-in for WinRT's Windows Hello (Windows.Security.Credentials, .UI) and Windows.Security.Cryptography:
-// a machine where Hello is set up. Key credentials live as long as the process, each with its own random
-// secret that signs by HMAC-SHA256.
-using System.Collections.Concurrent;
+// a machine where Hello is set up. Key credentials stay in one file in the folder that the host names
+// (HostHook.Folder), each with its own random secret that signs by HMAC-SHA256; creating and signing
+// show the Hello prompt through the host, as Windows does.
 using System.Security.Cryptography;
+using Elbelio.Stubs;
 using Windows.Storage.Streams;
 
 namespace Windows.Security.Credentials
@@ -13,11 +14,19 @@ namespace Windows.Security.Credentials
 
     public class KeyCredential
     {
-        private readonly byte[] secret = RandomNumberGenerator.GetBytes(32);
+        private readonly string name;
 
-        public Task<KeyCredentialOperationResult> RequestSignAsync(IBuffer data) =>
-            Task.FromResult(new KeyCredentialOperationResult(KeyCredentialStatus.Success,
-                new ByteBuffer(HMACSHA256.HashData(secret, ((ByteBuffer)data).Bytes))));
+        internal KeyCredential(string name) => this.name = name;
+
+        public Task<KeyCredentialOperationResult> RequestSignAsync(IBuffer data)
+        {
+            if (!KeyCredentialManager.Verified(name))
+                return Task.FromResult(new KeyCredentialOperationResult(KeyCredentialStatus.UserCanceled, null));
+            if (!KeyCredentialManager.Read().TryGetValue(name, out var secret))
+                return Task.FromResult(new KeyCredentialOperationResult(KeyCredentialStatus.NotFound, null));
+            return Task.FromResult(new KeyCredentialOperationResult(KeyCredentialStatus.Success,
+                new ByteBuffer(HMACSHA256.HashData(Convert.FromBase64String(secret), ((ByteBuffer)data).Bytes))));
+        }
     }
 
     public class KeyCredentialRetrievalResult
@@ -30,7 +39,7 @@ namespace Windows.Security.Credentials
 
     public class KeyCredentialOperationResult
     {
-        internal KeyCredentialOperationResult(KeyCredentialStatus status, IBuffer result) => (Status, Result) = (status, result);
+        internal KeyCredentialOperationResult(KeyCredentialStatus status, IBuffer? result) => (Status, Result) = (status, result!);
 
         public KeyCredentialStatus Status { get; }
         public IBuffer Result { get; }
@@ -38,26 +47,42 @@ namespace Windows.Security.Credentials
 
     public static class KeyCredentialManager
     {
-        private static readonly ConcurrentDictionary<string, KeyCredential> Credentials = new();
+        /// <summary>One line per credential: its name, a tab, its secret in Base64.</summary>
+        static string FilePath => Path.Combine(HostHook.Folder, "hello-keys.txt");
+
+        internal static Dictionary<string, string> Read() => File.Exists(FilePath)
+            ? File.ReadLines(FilePath).Select(l => l.Split('\t')).ToDictionary(p => p[0], p => p[1])
+            : [];
+
+        static void Write(Dictionary<string, string> keys) =>
+            File.WriteAllLines(FilePath, keys.Select(k => k.Key + "\t" + k.Value));
+
+        /// <summary>The Hello prompt: only its accepting button verifies the user.</summary>
+        internal static bool Verified(string name) => HostHook.Ask("hello", $"Windows Hello ({name}) [OK | Отмена]") == "OK";
 
         public static Task<bool> IsSupportedAsync() => Task.FromResult(true);
 
         public static Task<KeyCredentialRetrievalResult> RequestCreateAsync(string name, KeyCredentialCreationOption option)
         {
-            if (option == KeyCredentialCreationOption.FailIfExists && Credentials.ContainsKey(name))
+            var keys = Read();
+            if (option == KeyCredentialCreationOption.FailIfExists && keys.ContainsKey(name))
                 return Task.FromResult(new KeyCredentialRetrievalResult(KeyCredentialStatus.CredentialAlreadyExists, null));
-            var credential = Credentials[name] = new KeyCredential();
-            return Task.FromResult(new KeyCredentialRetrievalResult(KeyCredentialStatus.Success, credential));
+            if (!Verified(name))
+                return Task.FromResult(new KeyCredentialRetrievalResult(KeyCredentialStatus.UserCanceled, null));
+            keys[name] = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32));
+            Write(keys);
+            return Task.FromResult(new KeyCredentialRetrievalResult(KeyCredentialStatus.Success, new KeyCredential(name)));
         }
 
         public static Task<KeyCredentialRetrievalResult> OpenAsync(string name) =>
-            Task.FromResult(Credentials.TryGetValue(name, out var credential)
-                ? new KeyCredentialRetrievalResult(KeyCredentialStatus.Success, credential)
+            Task.FromResult(Read().ContainsKey(name)
+                ? new KeyCredentialRetrievalResult(KeyCredentialStatus.Success, new KeyCredential(name))
                 : new KeyCredentialRetrievalResult(KeyCredentialStatus.NotFound, null));
 
         public static Task DeleteAsync(string name)
         {
-            Credentials.TryRemove(name, out _);
+            var keys = Read();
+            if (keys.Remove(name)) Write(keys);
             return Task.CompletedTask;
         }
     }

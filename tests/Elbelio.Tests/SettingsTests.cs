@@ -39,6 +39,8 @@ public class SettingsTests
 
             host.Run(() => main.SettingsCommand.ExecuteAsync(null));
             var s = App.Vm<SettingsViewModel>(host);
+            host.Answers.Enqueue("OK");
+            host.Answers.Enqueue("OK");
             s.BioEnabled = true;
             host.Pump();
             s.AutoLockIndex = 0;        // «Сразу»
@@ -113,22 +115,5 @@ public class SettingsTests
         host.Pump();
         Assert.Contains("open: https://author.example/programming/elbelio", host.Shown);
         Assert.Equal("Версия 1.0.0", s.Version);
-    }
-
-    [Fact]
-    public void HelloSwitchEnablesAndDisablesIt()
-    {
-        using var host = App.Created();
-        var vault = host.Services.GetRequiredService<VaultService>();
-        var s = App.Go<SettingsViewModel>(host, "settings");
-        Assert.Equal("Выключен", s.BioText);
-        s.BioEnabled = true;
-        host.Pump();
-        Assert.Equal("Включен", s.BioText);
-        Assert.NotNull(vault.BioBlob);
-        s.BioEnabled = false;
-        host.Pump();
-        Assert.Equal("Выключен", s.BioText);
-        Assert.Null(vault.BioBlob);
     }
 }

@@ -211,7 +211,7 @@ public class VaultTests
         {
             var setup = App.Vm<SetupViewModel>(host);
             setup.Password = setup.Confirm = App.Master;
-            host.Answers.Enqueue("Включить");
+            foreach (var answer in new[] { "Включить", "OK", "OK" }) host.Answers.Enqueue(answer);
             host.Run(() => setup.CreateCommand.ExecuteAsync(null));
             Assert.Contains(host.Asked, q => q.Contains("Вход через Windows Hello"));
             Assert.NotNull(App.Vault(host).BioBlob);
@@ -219,9 +219,14 @@ public class VaultTests
 
         using (var host = App.Start(folder))
         {
-            // Windows Hello is asked as soon as UnlockPage opens.
+            // Windows Hello is asked as soon as UnlockPage opens; cancelled, the page stays with its password field.
             Assert.True(BioButton(host).IsVisible);
             Wait(host, 0.5);
+            Assert.Contains("hello: Windows Hello (Elbelio) [OK | Отмена]", host.Asked);
+            Assert.True(((VisualElement)host.Page!.FindByName<Entry>("PasswordEntry").Parent).IsVisible);
+            // A new run keeps the key that the first made, and answering the prompt unlocks.
+            host.Answers.Enqueue("OK");
+            host.Run(() => App.Vm<UnlockViewModel>(host).BioCommand.ExecuteAsync(null));
             Assert.IsType<MainPage>(host.Page);
 
             // The periodic check is due: the password is required and Hello is not offered,
@@ -236,6 +241,7 @@ public class VaultTests
             Assert.False(unlock.ShowBio);
             Enter(host, "Wrong-Password-3");
             Assert.True(BioButton(host).IsVisible);
+            host.Answers.Enqueue("OK");
             host.Run(() => unlock.BioCommand.ExecuteAsync(null));
             Assert.IsType<MainPage>(host.Page);
 
@@ -248,6 +254,8 @@ public class VaultTests
             Wait(host, 0.5);
             Assert.False(BioButton(host).IsVisible);
             Enter(host, App.Master);
+            host.Answers.Enqueue("OK");
+            host.Answers.Enqueue("OK");
             App.Go<SettingsViewModel>(host, "settings").BioEnabled = true;
             host.Pump();
             Assert.NotNull(App.Vault(host).BioBlob);
