@@ -31,9 +31,10 @@ public sealed class HexConverter : global::Microsoft.Maui.Controls.IValueConvert
     public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
     {
         string s = (value?.ToString() ?? "").Normalize().ToUpperInvariant();
-        // Casing is upper before decoding, so lower-case hex typed by the user converts the same
-        // as upper-case.
-        return ElbelioStorage.HexToBytes(s);
+        // The text shown is the Base32 that Convert made of the 64 hex characters, so it is decoded
+        // as Base32 back to that hex; any other text passes through, as in Convert.
+        var key = Services.Totp.Parse(s)?.Key;
+        return key is { Length: 32 } ? System.Convert.ToHexString(key) : s;
     }
 
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture)

@@ -68,9 +68,9 @@ public static class PasswordTools
     };
 
     /// <summary>Стойкость пароля, который выдаст Generate с этими наборами символов.</summary>
-    public static double GeneratedBits(int length, bool upper, bool lower, bool digits, bool symbols)
+    public static double GeneratedBits(int length, bool upper, bool lower, bool digits, bool symbols, bool noSimilar)
     {
-        int pool = Pool(upper, lower, digits, symbols, false).Length;
+        int pool = Pool(upper, lower, digits, symbols, noSimilar).Length;
         return pool == 0 ? 0 : length * Math.Log2(pool);
     }
 

@@ -60,7 +60,8 @@ public static partial class TextExchange
                 result.Add(current);
                 continue;
             }
-            if (current is null || line == "") continue;
+            // An indented blank line is an empty line inside the last value, as AppendField writes it.
+            if (current is null || line == "" && !(continued && current.Fields.Count > 0)) continue;
             var colon = raw.IndexOf(':');
             if (!continued && colon > 0)
                 current.Fields.Add((raw[..colon].Trim(), raw[(colon + 1)..].Trim()));

@@ -235,7 +235,12 @@ public partial class BackupViewModel : ObservableObject
             if (replace)
             {
                 var current = db.AutoBackupData();
-                await Task.Run(() => AutoBackup.Save(current));
+                // Without that copy nothing is replaced, so the current data is never lost.
+                if (!await Task.Run(() => AutoBackup.Save(current)))
+                {
+                    await Ui.Alert("Ошибка", AppSettings.AutoBackupError);
+                    return;
+                }
             }
             // A null result means the copy could not be opened without a password. The bytes and
             // the replace choice are then kept for the manual restore form, so entering the old

@@ -43,7 +43,7 @@ public partial class GeneratorViewModel : ObservableObject, IQueryAttributable
 
     /// <summary>Сила из настроек сборки — ровно те же символы, что реально генерируем.</summary>
     public Strength Strength =>
-        PasswordTools.Rate(PasswordTools.GeneratedBits(LengthValue, Upper, Lower, Digits, Symbols));
+        PasswordTools.Rate(PasswordTools.GeneratedBits(LengthValue, Upper, Lower, Digits, Symbols, NoSimilar));
 
     public string StrengthText => $"{Strength.Text} · {Math.Round(Strength.Bits)} бит";
 

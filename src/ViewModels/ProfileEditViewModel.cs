@@ -53,7 +53,7 @@ public partial class ProfileEditViewModel : ObservableObject
         // value is unchanged, is not relied on to mark the stored colour.
         foreach (var c in ColorChoices) c.IsSelected = c.Hex == hex;
         ColorHex = hex;
-        foreach (var i in IconChoices) i.IsSelected = i.Glyph == profile.Icon;
+        foreach (var i in IconChoices) i.IsSelected = i.Glyph == (profile.Icon ?? "");
         Icon = profile.Icon ?? "";
     }
 
@@ -77,10 +77,7 @@ public partial class ProfileEditViewModel : ObservableObject
             return;
         }
 
-        // When the "ThemeMode" preference is "Light" (also its default when unset), the chosen
-        // colour is discarded and the profile is saved with no accent colour.
-        var hex = Microsoft.Maui.Storage.Preferences.Get("ThemeMode", "Light") == "Light" ? null : ColorHex;
-        _profile.Update(NameText, hex, string.IsNullOrEmpty(Icon) ? null : Icon);
+        _profile.Update(NameText, ColorHex, string.IsNullOrEmpty(Icon) ? null : Icon);
         await _nav.PopAsync();
     }
 }

@@ -81,7 +81,7 @@ public class BackupAuditTests
             var work = App.Vault(a).EnsureFolder("", "Работа");
             var mail = Login("Почта", "mail-pass");
             mail.FolderId = work.Id;
-            mail.Notes = "первая строка\nвторая строка";
+            mail.Notes = "первая строка\n\nвторая строка";
             Seed(a, mail, Login("Банк", "bank-pass"));
             var vm = App.Go<BackupViewModel>(a, "backup");
             vm.MasterPassword = "wrong";
@@ -94,7 +94,7 @@ public class BackupAuditTests
             a.Run(() => vm.ExportTextCommand.ExecuteAsync(null));
             Assert.Equal("Экспорт: Сохранено записей: 2, групп: 1.", a.Shown[^1]);
         }
-        Assert.Contains("[/Работа/Почта/]\r\nПароль: mail-pass\r\nЗаписка: первая строка\r\n  вторая строка\r\n", File.ReadAllText(file));
+        Assert.Contains("[/Работа/Почта/]\r\nПароль: mail-pass\r\nЗаписка: первая строка\r\n  \r\n  вторая строка\r\n", File.ReadAllText(file));
 
         var ansi = Path.Combine(App.NewFolder(), "ansi.txt");
         File.WriteAllBytes(ansi, Cp1251("[/Дом/Роутер/]\r\nЛогин: admin\r\nПароль: секрет\r\n"));
@@ -112,7 +112,7 @@ public class BackupAuditTests
         var router = App.Vault(host).Items.Single(i => i.Title == "Роутер");
         Assert.Equal("Дом", App.Vault(host).GetFolder(router.FolderId)!.Name);
         Assert.Equal(("Пароль", "секрет", FieldType.Password), (router.Fields[1].Label, router.Fields[1].Value, router.Fields[1].Type));
-        Assert.Equal("первая строка\nвторая строка", App.Vault(host).Items.Single(i => i.Title == "Почта").Notes);
+        Assert.Equal("первая строка\n\nвторая строка", App.Vault(host).Items.Single(i => i.Title == "Почта").Notes);
     }
 
     /// <summary>Pumps the main thread until work started in the background shows.</summary>
@@ -195,6 +195,14 @@ public class BackupAuditTests
         host.Run(() => vm.AutoCopyTappedCommand.ExecuteAsync(row));
         Assert.Equal("Восстановление: Добавлено: 1\nОбновлено: 0\nБез изменений: 1", host.Shown[^1]);
         Assert.Equal(3, App.Vault(host).Items.Count);
+
+        AppSettings.AutoBackupFolder = "/proc"; // takes no files: the current state can't be saved first
+        host.Answers.Enqueue("Восстановить: заменить все данные");
+        host.Answers.Enqueue("Заменить");
+        host.Run(() => vm.AutoCopyTappedCommand.ExecuteAsync(row));
+        Assert.StartsWith("Ошибка: ", host.Shown[^1]);
+        Assert.Equal(3, App.Vault(host).Items.Count);
+        AppSettings.AutoBackupFolder = "";
 
         host.Answers.Enqueue("Восстановить: заменить все данные");
         host.Answers.Enqueue("Заменить");

@@ -345,7 +345,7 @@ public class ItemTests
             gen.Length = 12.4;
             gen.Upper = gen.Symbols = false;
             Assert.Matches("^[a-z0-9]{12}$", gen.Password);
-            Assert.Equal("Средний · 62 бит", gen.StrengthText);
+            Assert.Equal("Средний · 61 бит", gen.StrengthText); // 33 characters once 0, 1 and l are left out
             gen.Lower = gen.Digits = false;
             Assert.True(gen.Lower);
             Assert.Matches("^[a-z]{12}$", gen.Password);

@@ -116,6 +116,8 @@ public class MainListTests
         var color = edit.ColorChoices[3];
         edit.PickColorCommand.Execute(color);
         Assert.Equal([color], edit.ColorChoices.Where(c => c.IsSelected));
+        var swatches = host.Page!.GetVisualTreeDescendants().OfType<FlexLayout>().First().Children.Cast<Border>();
+        Assert.Equal([0, 0, 0, 3], swatches.Take(4).Select(b => b.StrokeThickness)); // the page marks the tapped swatch
         edit.PickIconCommand.Execute(edit.IconChoices[2]);
         Assert.True(edit.IconChoices[2].IsSelected);
 
