@@ -75,7 +75,7 @@ public class ElbelioSettings
     public string AuthType { get; set; } = AuthenticationService.LocalPassword; // se quiser padrão
     public string Theme { get; set; } = ThemeService.System;
     public string MotTheme { get; set; } = MotivationalService.Hide;
-    public bool VeyLongPassword { get; set; }
+    public bool VeryLongPassword { get; set; }
     public SortOptions SortOption { get; set; } = SortOptions.Updateddes;
 
     /// <summary>
@@ -101,7 +101,7 @@ public class ElbelioSettings
     /// Unknown auth types fall back to the local password, and any theme other than Light or Dark
     /// becomes System.
     /// </summary>
-    public void NormalizeollValues()
+    public void NormalizeAllValues()
     {
         if (!AuthenticationService.AuthMethods.Contains(AuthType))
             AuthType = AuthenticationService.LocalPassword;

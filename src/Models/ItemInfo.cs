@@ -9,17 +9,17 @@ public static class ItemInfo
     public static string Subtitle(VaultItem item, ItemTemplate template) // логин и тд.
     {
         var parts = new List<string>();
-        foreach (var value in item.Fields)
+        foreach (var field in item.Fields)
         {
             // Secret, multiline, checkbox and blank fields are skipped, so hidden values never
             // reach the list view.
-            if (FieldTypes.IsSecret(value.Type, value.Format) || FieldTypes.IsMultiline(value.Type) ||
-                value.Type is FieldType.Check || string.IsNullOrWhiteSpace(value.Value))
+            if (FieldTypes.IsSecret(field.Type, field.Format) || FieldTypes.IsMultiline(field.Type) ||
+                field.Type is FieldType.Check || string.IsNullOrWhiteSpace(field.Value))
                 continue;
-            parts.Add(value.Type is FieldType.Card ? MaskCard(value.Value) : value.Value.Trim());
+            parts.Add(field.Type is FieldType.Card ? MaskCard(field.Value) : field.Value.Trim());
             // A Choice value alone is too vague, so one more open field is appended; the limit of
             // two keeps the subtitle short.
-            if (value.Type is FieldType.Choice && parts.Count < 2)
+            if (field.Type is FieldType.Choice && parts.Count < 2)
             {
                 continue;
             }

@@ -27,9 +27,9 @@ public sealed class NameOrder : IComparer<string?>
             int c = Weight(x[i]).CompareTo(Weight(y[i]));
             if (c != 0) return c;
         }
-        int c2 = x.Length.CompareTo(y.Length);
+        int byLength = x.Length.CompareTo(y.Length);
         // полный порядок: при равных весах решает порядковое сравнение
-        return c2 != 0 ? c2 : string.CompareOrdinal(x, y);
+        return byLength != 0 ? byLength : string.CompareOrdinal(x, y);
     }
 
     private static long Weight(char ch)

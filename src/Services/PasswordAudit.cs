@@ -87,10 +87,10 @@ public static class PasswordAudit
             all.GroupBy(x => x.Field.Value))
         {
             // Two password fields in one item with the same value do not make it reused.
-            List<VaultItem> items2 = g.Select(x => x.Item).DistinctBy(i => i.Id).OrderBy(Title, NameOrder.Instance).ToList();
-            if (items2.Count > 1)
+            List<VaultItem> groupItems = g.Select(x => x.Item).DistinctBy(i => i.Id).OrderBy(Title, NameOrder.Instance).ToList();
+            if (groupItems.Count > 1)
             {
-                result.Reused.Add(new AuditGroup(g.Key, items2));
+                result.Reused.Add(new AuditGroup(g.Key, groupItems));
             }
         }
         // Largest groups first, then by the first title.

@@ -85,7 +85,7 @@ public static partial class TextExchange
     {
         // The folder count is taken before the batch, so the result reports how many folders the
         // import created.
-        var added = 0; var skipped = 0; var folders = vault.Folders.Count;
+        var added = 0; var skipped = 0; var foldersBefore = vault.Folders.Count;
         // Запись совпадает, когда те же папка, название, записка и пары
         // подпись→значение по порядку: так один текст можно принимать повторно.
         var known = vault.Items.Select(i => Signature(vault.PathText(i.FolderId), i)).ToHashSet();
@@ -107,7 +107,7 @@ public static partial class TextExchange
                 added++;
             }
         });
-        return new TextImportResult(added, skipped, vault.Folders.Count - folders);
+        return new TextImportResult(added, skipped, vault.Folders.Count - foldersBefore);
     }
 
     private static VaultItem BuildItem(TextRecord r, string folderId)

@@ -70,8 +70,8 @@ public partial class IconPickerViewModel : ObservableObject
         // A word matches if it appears anywhere in the section title, the icon's words or its name
         // with underscores turned into spaces. Every word must match.
         var hits = IconCatalog.Sections.SelectMany(s => s.Items.Select(i =>
-                (i, Norm(s.Title + " " + i.Words + " " + i.Name.Replace('_', ' '))))
-            .Where(x => words.All(x.Item2.Contains) && seen.Add(x.i.Code)))
+                (i, text: Norm(s.Title + " " + i.Words + " " + i.Name.Replace('_', ' '))))
+            .Where(x => words.All(x.text.Contains) && seen.Add(x.i.Code)))
             .Select(x => Cell(x.i)).ToList();
         // When nothing is found the list is emptied entirely, with no group header.
         Groups = hits.Count > 0 ? [new IconGroup($"Найдено: {hits.Count}", hits)] : [];

@@ -208,11 +208,11 @@ public partial class EditPage : ContentPage
         return grid;
     }
 
-    private sealed partial class ee {
+    private sealed partial class TemplateFieldCard {
         /// <summary>The page whose resources the card looks up first.</summary>
-        internal EditPage __root;
+        internal EditPage Page;
 
-        internal object cdc() {
+        internal object Create() {
             var card = new Border {
                 Style = (Style)FindResource("Card"),
                 Padding = new Thickness(16d, 10d, 4d, 10d)
@@ -273,6 +273,6 @@ public partial class EditPage : ContentPage
             return card;
         }
 
-        private object FindResource(string key) => __root.LookupResource(key);
+        private object FindResource(string key) => Page.LookupResource(key);
     }
 }

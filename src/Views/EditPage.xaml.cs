@@ -19,7 +19,7 @@ public partial class EditPage : ContentPage
         rows.Multi = new DataTemplate(CreateFieldCard);
         rows.Choice = CreateChoiceFieldTemplate();
         rows.Check = CreateCheckFieldTemplate();
-        rows.Template = new DataTemplate(() => new ee { __root = this }.cdc());
+        rows.Template = new DataTemplate(() => new TemplateFieldCard { Page = this }.Create());
         BindingContext = this.vm = vm;
     }
 

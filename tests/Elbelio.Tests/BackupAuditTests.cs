@@ -159,10 +159,10 @@ public class BackupAuditTests
         setup.Password = setup.Confirm = "Another-Master-Pass-7";
         host.Answers.Enqueue("Не сейчас");
         host.Run(() => setup.CreateCommand.ExecuteAsync(null));
-        var picker = App.Go<SettingsViewModel>(host, "settings");
+        var settingsPage = App.Go<SettingsViewModel>(host, "settings");
         host.Answers.Enqueue("Выбрать папку…");
         host.Answers.Enqueue(outside);
-        host.Run(() => picker.AutoBackupFolderCommand.ExecuteAsync(null));
+        host.Run(() => settingsPage.AutoBackupFolderCommand.ExecuteAsync(null));
         var backup = App.Go<BackupViewModel>(host, "//main/backup");
         Until(host, () => backup.HasAutoCopies);
         host.Answers.Enqueue("Восстановить: добавить недостающее");
