@@ -130,8 +130,7 @@ public partial class App : Application
         // Cancels any earlier timer so that only one pending lock exists per stop.
         lockTimer?.Cancel();
         lockTimer = new CancellationTokenSource();
-        CancellationToken token = lockTimer.Token;
-        Task.Delay(TimeSpan.FromSeconds(delay), token).ContinueWith(t =>
+        Task.Delay(TimeSpan.FromSeconds(delay), lockTimer.Token).ContinueWith(t =>
         {
             // The continuation runs on the thread pool, so the lock is posted back to the main
             // thread.

@@ -12,7 +12,7 @@ using static Microsoft.Maui.Controls.VisualStateManager;
 namespace Elbelio;
 // -------------------- Converters --------------------
 
-public sealed class Base32Converter : global::Microsoft.Maui.Controls.IValueConverter
+public sealed class Base32Converter : IValueConverter
 {
     public static readonly Base32Converter Instance = new();
     public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) =>
@@ -24,7 +24,7 @@ public sealed class Base32Converter : global::Microsoft.Maui.Controls.IValueConv
     }
 }
 
-public sealed class HexConverter : global::Microsoft.Maui.Controls.IValueConverter
+public sealed class HexConverter : IValueConverter
 {
     public static readonly HexConverter Instance = new();
 

@@ -258,7 +258,7 @@ public static class PlatformHelper
 
     public static async void OpenUri(string uri)
     {
-        try { if (!await Microsoft.Maui.ApplicationModel.Launcher.Default.OpenAsync(uri)) Toast("Нет программы для открытия"); }
+        try { if (!await Launcher.Default.OpenAsync(uri)) Toast("Нет программы для открытия"); }
         catch { Toast("Нет программы для открытия"); }
     }
 

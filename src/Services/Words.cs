@@ -56,9 +56,8 @@ public static class Words
         // The sign is added separately because the hh\:mm format of a TimeSpan drops it. For
         // example, -05:30 becomes "UTC-05:30".
         string sign = offset < TimeSpan.Zero ? "-" : "+";
-        string title = "Коды 2FA рассчитываются по часам этого устройства. " +
-                       "Если часы спешат или отстают больше чем на полминуты, сайт код не примет.\n\n";
-        return $"{title}" +
+        return "Коды 2FA рассчитываются по часам этого устройства. " +
+               "Если часы спешат или отстают больше чем на полминуты, сайт код не примет.\n\n" +
                $"Сейчас на устройстве: {now:dd.MM.yyyy HH:mm:ss} (UTC{sign}{offset:hh\\:mm}).\n\n" +
                "Что проверить:\n" +
                "- в Параметрах Windows, раздел «Время и язык», включите «Установить время автоматически» и нажмите «Синхронизировать»;\n" +

@@ -104,7 +104,7 @@ public partial class AuditViewModel : ObservableObject, IQueryAttributable
     {
         if (AgeIndex < 0)
         {
-            int i = System.Array.IndexOf(AgeMonths, AppSettings.AuditMonths);
+            int i = Array.IndexOf(AgeMonths, AppSettings.AuditMonths);
             // A stored month count that is not in AgeMonths falls back to index 1, which is 12
             // months.
             AgeIndex = i < 0 ? 1 : i;
@@ -161,7 +161,7 @@ public partial class AuditViewModel : ObservableObject, IQueryAttributable
 
             // Первой открывается первая вкладка с замечаниями
             int first = SelectedTab >= 0 ? SelectedTab
-                : System.Array.FindIndex(Tabs,
+                : Array.FindIndex(Tabs,
                     t => t.Count > 0 && t.Index != TabSkipped);
             ShowTab(first < 0 ? TabWeak : first);
             RestorePosition();
@@ -246,7 +246,7 @@ public partial class AuditViewModel : ObservableObject, IQueryAttributable
 
     /// <summary>Просит страницу проскроллить к строке - так возврат из
     /// записи приходится на те же строки, а не на начало списка.</summary>
-    public event System.Action<AuditRow>? ScrollRequested;
+    public event Action<AuditRow>? ScrollRequested;
 
     string lastOpenedId = "";
     int lastOpenedIndex = -1;
@@ -273,7 +273,7 @@ public partial class AuditViewModel : ObservableObject, IQueryAttributable
         // If the entry is gone, for example after it was fixed, fall back to the row at its old
         // index, clamped to the end. An old index of 7 with 5 rows gives row 4.
         row ??= lastOpenedIndex >= 0
-            ? Rows[System.Math.Min(lastOpenedIndex, Rows.Count - 1)] : null;
+            ? Rows[Math.Min(lastOpenedIndex, Rows.Count - 1)] : null;
         if (row != null) ScrollRequested?.Invoke(row);
     }
 

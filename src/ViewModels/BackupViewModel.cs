@@ -125,7 +125,7 @@ public partial class BackupViewModel : ObservableObject
     public string ExportHint => ExportPassword.Length == 0
         ? "Можно указать текущий мастер-пароль или отдельный пароль для копии"
         : ExportPassword.Length < 8
-            ? $"Не короче {8} символов"
+            ? "Не короче 8 символов"
             : ExportConfirm.Length > 0 && ExportConfirm != ExportPassword
                 ? "Пароли не совпадают"
                 : "";

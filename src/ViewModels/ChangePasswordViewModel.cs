@@ -74,12 +74,12 @@ public partial class ChangePasswordViewModel(VaultService vault) : ObservableObj
             // Clearing all three fields also drops CanSave to false before the alerts and
             // navigation run.
             OldPassword = NewPassword = Confirm = "";
-            AppSettings.LastPasswordEntry = System.DateTime.Now;
+            AppSettings.LastPasswordEntry = DateTime.Now;
             await Ui.Alert("Смена пароля", "Мастер-пароль изменен. Старые резервные копии по-прежнему " +
                 "открываются тем паролем, с которым они были сохранены.");
             await Ui.Back();
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             await Ui.Alert("Ошибка", ex.Message);
         }

@@ -24,8 +24,8 @@ public partial class FolderEditViewModel : ObservableObject, IQueryAttributable
     [ObservableProperty] private string icon = Icons.Folder;
     [ObservableProperty, NotifyPropertyChangedFor(nameof(Color), nameof(Tint))]
     private string colorHex = "#F59E0B";
-    public Microsoft.Maui.Graphics.Color Color => Ui.ParseColor(ColorHex, "#4F46E5");
-    public Microsoft.Maui.Graphics.Color Tint => Ui.Tint(Color);
+    public Color Color => Ui.ParseColor(ColorHex, "#4F46E5");
+    public Color Tint => Ui.Tint(Color);
 
     /// <summary>Query parameters: `?parent={id}` (new folder) or `?id={id}` (edit).</summary>
     public void ApplyQueryAttributes(IDictionary<string, object> query)

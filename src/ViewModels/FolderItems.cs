@@ -10,8 +10,8 @@ public class FolderRow
     public string Name { get; init; } = "";
     public string Info { get; init; } = "";
     public string Icon { get; init; } = Icons.Folder;
-    public Microsoft.Maui.Graphics.Color Color { get; init; } = Microsoft.Maui.Graphics.Colors.Gray;
-    public Microsoft.Maui.Graphics.Color Tint { get; init; } = Microsoft.Maui.Graphics.Colors.Transparent;
+    public Color Color { get; init; } = Colors.Gray;
+    public Color Tint { get; init; } = Colors.Transparent;
 }
 
 /// <summary>How a folder is shown when it has never been given its own look: the one application colour and
@@ -31,7 +31,7 @@ public static class FolderLook
     /// DefaultColor is passed as the fallback, so every list resolves a folder without its own
     /// colour the same way.
     /// </summary>
-    public static Microsoft.Maui.Graphics.Color Color(VaultFolder f) => Services.Ui.ParseColor(f.Color, DefaultColor);
+    public static Color Color(VaultFolder f) => Services.Ui.ParseColor(f.Color, DefaultColor);
 
     /// <summary>
     /// Zero gets a word with no number. Otherwise the count is followed by the form Plural picks

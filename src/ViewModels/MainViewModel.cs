@@ -135,7 +135,7 @@ public partial class MainViewModel : ObservableObject
         }
         else
         {
-            var (emptyTitleText, emptyBodyText) = current switch
+            (EmptyTitle, EmptyText) = current switch
             {
                 "" => ("Здесь будут ваши данные", "Нажмите «+», чтобы добавить запись или группу"),
                 FavKey => ("Нет избранных записей", "Отметьте запись звездочкой, и она появится здесь"),
@@ -143,8 +143,6 @@ public partial class MainViewModel : ObservableObject
                 ExpKey => ("Сроки в порядке", "Здесь появятся записи, у которых истекает поле «Срок действия» или срок карты"),
                 _ => ("Группа пуста", "Нажмите «+», чтобы добавить запись или вложенную группу")
             };
-            EmptyTitle = emptyTitleText;
-            EmptyText = emptyBodyText;
         }
 
         Crumbs.Clear();

@@ -88,7 +88,7 @@ public partial class ColorChoice : ObservableObject
     /// <summary>
     /// Parsed on every read from Hex, so Hex must be a valid colour string.
     /// </summary>
-    public Microsoft.Maui.Graphics.Color Color => Microsoft.Maui.Graphics.Color.FromArgb(Hex);
+    public Color Color => Color.FromArgb(Hex);
     [ObservableProperty] public partial bool IsSelected { get; set; }
 }
 

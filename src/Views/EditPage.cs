@@ -5,7 +5,7 @@ using WVisualStateManager = Microsoft.UI.Xaml.VisualStateManager;
 
 namespace Elbelio.Views;
 
-[global::Microsoft.Maui.Controls.Xaml.XamlCompilation(global::Microsoft.Maui.Controls.Xaml.XamlCompilationOptions.Compile)]
+[XamlCompilation(XamlCompilationOptions.Compile)]
 public partial class EditPage : ContentPage
 {
     // Linha de campo secreto: revelar, menu, valor, ícone e rótulo

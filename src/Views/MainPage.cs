@@ -6,7 +6,7 @@ using WElementTheme = Microsoft.UI.Xaml.ElementTheme;
 using WFrameworkElement = Microsoft.UI.Xaml.FrameworkElement;
 namespace Elbelio.Views;
 
-[Microsoft.Maui.Controls.Xaml.XamlCompilation(Microsoft.Maui.Controls.Xaml.XamlCompilationOptions.Compile)]
+[XamlCompilation(XamlCompilationOptions.Compile)]
 public sealed partial class MainPage : ContentPage
 {
     bool _promptOpen = false;
