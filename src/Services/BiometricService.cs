@@ -214,7 +214,7 @@ public class BiometricService
     }
 
     private static bool IsCurrentFormat(byte[] blob) =>
-        blob.Length > Magic.Length + ChallengeSize + 12 + 16
+        blob.Length > Magic.Length + ChallengeSize + Crypto.NonceSize + Crypto.TagSize
         && blob.AsSpan(0, Magic.Length).SequenceEqual(Magic);
 
     /// <summary>

@@ -44,7 +44,7 @@ public class VaultService
     {
         var kdf = Crypto.NewKdf();
         var tmp = await Crypto.DeriveKeyAsync(password, kdf);
-        var dek = RandomNumberGenerator.GetBytes(32);
+        var dek = RandomNumberGenerator.GetBytes(Crypto.KeySize);
         try
         {
             // Any existing database is deleted first, so creating a vault destroys the previous

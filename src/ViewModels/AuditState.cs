@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using Microsoft.Maui.Graphics;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Elbelio.Services;
+using Elbelio.Models;
 
 namespace Elbelio.ViewModels;
 
@@ -50,6 +51,6 @@ public partial class AuditRow : ObservableObject
     /// password; revealed with no group it shows an empty string.
     /// </summary>
     public string Password => IsRevealed ? Group?.Value ?? "" : "••••••••";
-    public string RevealIcon => IsRevealed ? "\uE8F5" : "\uE8F4";
-    public string ExpandIcon => IsExpanded ? "\uE5CE" : "\uE5CF";
+    public string RevealIcon => IsRevealed ? Icons.VisibilityOff : Icons.Visibility;
+    public string ExpandIcon => IsExpanded ? Icons.ExpandLess : Icons.ExpandMore;
 }

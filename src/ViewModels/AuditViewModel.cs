@@ -234,7 +234,7 @@ public partial class AuditViewModel : ObservableObject, IQueryAttributable
             Id = i.Id,
             Title = i.Title == "" ? "Без названия" : i.Title,
             Detail = detail,
-            Icon = i.Icon == "" ? tpl?.Icon ?? "\uE73C" : i.Icon,
+            Icon = i.Icon == "" ? tpl?.Icon ?? Icons.Key : i.Icon,
             Color = color,
             Tint = Ui.Tint(color),
             InGroup = inGroup,

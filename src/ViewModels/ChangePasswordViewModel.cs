@@ -36,7 +36,7 @@ public partial class ChangePasswordViewModel(VaultService vault) : ObservableObj
 
     /// <summary>Подсказка о надежности под полем.</summary>
     public string Hint => NewPassword.Length == 0 ? "Не короче 8 символов"
-        : NewPassword.Length < 8 ? $"Еще {8 - NewPassword.Length} симв. минимум"
+        : NewPassword.Length < SetupViewModel.MinLength ? $"Еще {SetupViewModel.MinLength - NewPassword.Length} симв. минимум"
         : Confirm.Length > 0 && Confirm != NewPassword ? "Пароли не совпадают"
         : Strength.Text;
 
@@ -45,7 +45,7 @@ public partial class ChangePasswordViewModel(VaultService vault) : ObservableObj
     /// with Confirm; IsBusy blocks a second run while one is in progress.
     /// </summary>
     public bool CanSave => !IsBusy && OldPassword.Length > 0
-        && NewPassword.Length >= 8 && NewPassword == Confirm;
+        && NewPassword.Length >= SetupViewModel.MinLength && NewPassword == Confirm;
 
     [RelayCommand]
     private void ToggleReveal() => IsRevealed = !IsRevealed;

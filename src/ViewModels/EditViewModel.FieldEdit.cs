@@ -110,7 +110,7 @@ public partial class FieldEdit : ObservableObject
     [RelayCommand]
     private Task ReadQr() => Owner?.ReadQr(this) ?? Task.CompletedTask;
 
-    public string RevealIcon => IsRevealed ? "\uE8F5" : "\uE8F4";
+    public string RevealIcon => IsRevealed ? Icons.VisibilityOff : Icons.Visibility;
 
     // Вид клавиатуры, заглушка и ограничения ввода берутся из FieldTypes по типу и формату поля.
     public Keyboard Keyboard => FieldTypes.Keyboard(Type, Format);

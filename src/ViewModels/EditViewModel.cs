@@ -29,7 +29,7 @@ public partial class EditViewModel : ObservableObject, IQueryAttributable
     [ObservableProperty] [NotifyPropertyChangedFor(nameof(HasMenu))] bool isItemMode = true;
     [ObservableProperty] string pageTitle = "";
     [ObservableProperty] string name = "";
-    [ObservableProperty] string icon = "\uE73C";
+    [ObservableProperty] string icon = Icons.Key;
     [ObservableProperty] [NotifyPropertyChangedFor(nameof(Color), nameof(Tint))] string colorHex = "#4F46E5";
     [ObservableProperty] [NotifyPropertyChangedFor(nameof(FolderText))] string folderId = "";
     public string FolderText => FolderId == "" ? "Главная" : "Главная › " + vault.PathText(FolderId);
@@ -135,7 +135,7 @@ public partial class EditViewModel : ObservableObject, IQueryAttributable
         Name = i.Title;
         // An empty stored icon or colour falls back to the template's, then to the built-in
         // default.
-        Icon = i.Icon != "" ? i.Icon : t?.Icon ?? "\uE73C";
+        Icon = i.Icon != "" ? i.Icon : t?.Icon ?? Icons.Key;
         ColorHex = i.Color != "" ? i.Color : t?.Color ?? "#4F46E5";
         FolderId = i.FolderId;
         Favorite = i.Favorite;
@@ -162,7 +162,7 @@ public partial class EditViewModel : ObservableObject, IQueryAttributable
         // A copy is named with " (мой)" so it can be told apart from its source, e.g. "Карта"
         // becomes "Карта (мой)".
         Name = t == null ? "" : copy ? t.Name + " (мой)" : t.Name;
-        Icon = t?.Icon ?? "\uE574";
+        Icon = t?.Icon ?? Icons.Category;
         ColorHex = t?.Color ?? "#EC4899";
         foreach (var f in t?.Fields ?? [])
             Fields.Add(new() { Owner = this, Label = f.Label, Type = f.Type, Format = f.Format, Options = f.Options?.ToList() ?? [], IsTemplateMode = true });

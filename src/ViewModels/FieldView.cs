@@ -91,14 +91,14 @@ public partial class FieldView : ObservableObject
         : Value;
 
     /// <summary>Символ кнопки показа — по состоянию: пока значение скрыто — открытый глаз, когда раскрыто — перечёркнутый.</summary>
-    public string RevealIcon => IsRevealed ? "\uE8F5" : "\uE8F4";
+    public string RevealIcon => IsRevealed ? Icons.VisibilityOff : Icons.Visibility;
 
     /// <summary>Символ действия по типу поля: ссылка значит «перейти», телефон «позвонить», почта «написать».</summary>
     public string ActionIcon => Type switch
     {
-        FieldType.Url => "\uE89E",
-        FieldType.Phone => "\uE0B0",
-        FieldType.Email => "\uE158",
+        FieldType.Url => Icons.OpenInNew,
+        FieldType.Phone => Icons.Call,
+        FieldType.Email => Icons.Mail,
         _ => "",
     };
 

@@ -23,7 +23,7 @@ public partial class FolderEditViewModel : ObservableObject, IQueryAttributable
     [ObservableProperty] private string location = "";
     [ObservableProperty] private string icon = Icons.Folder;
     [ObservableProperty, NotifyPropertyChangedFor(nameof(Color), nameof(Tint))]
-    private string colorHex = "#F59E0B";
+    private string colorHex = FolderLook.DefaultColor;
     public Color Color => Ui.ParseColor(ColorHex, "#4F46E5");
     public Color Tint => Ui.Tint(Color);
 

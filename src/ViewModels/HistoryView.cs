@@ -23,7 +23,7 @@ public partial class HistoryView : ObservableObject
     public string DisplayValue => IsRevealed ? Entry.Value : "••••••••";
 
     /// <summary>Символ кнопки у прежнего значения — тот же глаз, что у текущего: пароли выдаёт эта строка тоже.</summary>
-    public string RevealIcon => IsRevealed ? "\uE8F5" : "\uE8F4";
+    public string RevealIcon => IsRevealed ? Icons.VisibilityOff : Icons.Visibility;
 
     public string ReplacedText => $"заменено {Entry.Replaced:dd.MM.yyyy HH:mm}";
 

@@ -39,7 +39,7 @@ public partial class ItemViewModel : ObservableObject, IQueryAttributable
     string cardNumber = "";
     public string CardNumber => ItemInfo.FormatCard(cardNumber, CardRevealed);
 
-    public string FavoriteIcon => Favorite ? "\uE838" : "\uE83A";
+    public string FavoriteIcon => Favorite ? Icons.Star : Icons.StarBorder;
     public bool HasNotes => Notes != "";
 
     IDispatcherTimer? timer;
@@ -63,7 +63,7 @@ public partial class ItemViewModel : ObservableObject, IQueryAttributable
         Subtitle = template == null || template.Id == "note" ? "" : template.Name;
         Crumbs.Clear();
         foreach (var crumb in Crumb.Build(vault, item.FolderId)) Crumbs.Add(crumb);
-        Icon = item.Icon == "" ? template?.Icon ?? "\uE73C" : item.Icon;
+        Icon = item.Icon == "" ? template?.Icon ?? Icons.Key : item.Icon;
         Color = Ui.ParseColor(item.Color, template?.Color ?? "#4F46E5");
         Tint = Ui.Tint(Color);
         Favorite = item.Favorite;

@@ -1,5 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.Maui.Graphics;
+using Elbelio.Models;
 namespace Elbelio.ViewModels;
 
 public partial class ListRow: ObservableObject {
@@ -22,7 +23,7 @@ public partial class ListRow: ObservableObject {
   /// <summary>
   /// Glyph code points in the icon font.
   /// </summary>
-  public string CheckIcon { get => IsSelected ? "\uE86C" : "\uE836"; }
+  public string CheckIcon { get => IsSelected ? Icons.CheckCircle : Icons.Unchecked; }
   /// <summary>
   /// Toggling selection mode hides the chevron and star on selectable rows, because the check mark
   /// takes their place.

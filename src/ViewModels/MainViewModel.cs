@@ -221,11 +221,11 @@ public partial class MainViewModel : ObservableObject
         {
             int favCount = vault.Items.Count(i => i.Favorite);
             int recentCount = vault.Recent(AppSettings.RecentCount).Count();
-            rows.Add(Special(FavKey, "Избранное", "\uE838", "#F59E0B", favCount));
-            rows.Add(Special(RecentKey, "Недавние", "\uE889", "#0EA5E9", recentCount));
+            rows.Add(Special(FavKey, "Избранное", Icons.Star, "#F59E0B", favCount));
+            rows.Add(Special(RecentKey, "Недавние", Icons.History, "#0EA5E9", recentCount));
             int expCount = Expiring().Count;
             if (expCount > 0)
-                rows.Add(Special(ExpKey, "Скоро истекает", "\uE615", "#EF4444", expCount));
+                rows.Add(Special(ExpKey, "Скоро истекает", Icons.EventBusy, "#EF4444", expCount));
         }
 
         rows.AddRange(vault.SubFolders(folderId).Select(f => FolderRow(f, false)));
@@ -301,7 +301,7 @@ public partial class MainViewModel : ObservableObject
             Title = i.Title == "" ? "Без названия" : i.Title,
             Subtitle = subtitle ?? ItemInfo.Subtitle(i, template),
             Path = withPath ? vault.PathText(i.FolderId) : "",
-            Icon = i.Icon != "" ? i.Icon : template?.Icon ?? "\uE73C",
+            Icon = i.Icon != "" ? i.Icon : template?.Icon ?? Icons.Key,
             Color = c,
             Tint = Ui.Tint(c),
             Favorite = i.Favorite

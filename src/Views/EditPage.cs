@@ -1,4 +1,5 @@
 using Microsoft.Maui.Controls;
+using Elbelio.Models;
 using Elbelio.ViewModels;
 using WFrameworkElement = Microsoft.UI.Xaml.FrameworkElement;
 using WVisualStateManager = Microsoft.UI.Xaml.VisualStateManager;
@@ -92,7 +93,7 @@ public partial class EditPage : ContentPage
         var menuButton = new Button
         {
             Style = LookupResource("IconButtonMuted") as Style,
-            Text = "\uE5D4"
+            Text = Icons.More
         };
         // Column 1 is sized Auto, so the button keeps its own width while the header takes the
         // Star column.
@@ -263,7 +264,7 @@ public partial class EditPage : ContentPage
 
             var menu = new Button {
                 Style = (Style)FindResource("IconButtonMuted"),
-                Text = "\uE5D4"
+                Text = Icons.More
             };
             Grid.SetColumn(menu, 2);
             menu.SetBinding(Button.CommandProperty, new Binding("MenuCommand"));

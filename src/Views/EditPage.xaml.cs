@@ -2,6 +2,7 @@ using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 using Elbelio.ViewModels;
+using Elbelio.Models;
 
 
 namespace Elbelio.Views;
@@ -96,7 +97,7 @@ public partial class EditPage : ContentPage
 
         // Column 4 keeps the menu button at the far right, with no row set, so it sits in the
         // header row beside the label.
-        var menuButton = new Button { Style = (Style)LookupResource("IconButtonMuted"), Text = "\uE5D4" };
+        var menuButton = new Button { Style = (Style)LookupResource("IconButtonMuted"), Text = Icons.More };
         Grid.SetColumn(menuButton, 4);
         menuButton.SetBinding(Button.CommandProperty, nameof(FieldEdit.MenuCommand));
         grid.Children.Add(menuButton);
@@ -123,7 +124,7 @@ public partial class EditPage : ContentPage
         revealButton.SetBinding(VisualElement.IsVisibleProperty, static (FieldEdit f) => f.IsSecret);
         grid.Children.Add(revealButton);
 
-        var generateButton = new Button { Style = (Style)LookupResource("IconButtonMuted"), Text = "\uEB40" };
+        var generateButton = new Button { Style = (Style)LookupResource("IconButtonMuted"), Text = Icons.Casino };
         Grid.SetRow(generateButton, 1);
         Grid.SetColumn(generateButton, 2);
         generateButton.SetBinding(Button.CommandProperty, nameof(FieldEdit.GenerateCommand));
@@ -132,14 +133,14 @@ public partial class EditPage : ContentPage
 
         // Shares row 1, column 2 with the generate button, so the two must not be visible together
         // or they overlap.
-        var qrButton = new Button { Style = (Style)LookupResource("IconButtonMuted"), Text = "\uEF6B" };
+        var qrButton = new Button { Style = (Style)LookupResource("IconButtonMuted"), Text = Icons.QrCode };
         Grid.SetRow(qrButton, 1);
         Grid.SetColumn(qrButton, 2);
         qrButton.SetBinding(Button.CommandProperty, nameof(FieldEdit.ReadQrCommand));
         qrButton.SetBinding(VisualElement.IsVisibleProperty, static (FieldEdit f) => f.IsTotp);
         grid.Children.Add(qrButton);
 
-        var pickDateButton = new Button { Style = (Style)LookupResource("IconButtonMuted"), Text = "\uE935" };
+        var pickDateButton = new Button { Style = (Style)LookupResource("IconButtonMuted"), Text = Icons.Calendar };
         Grid.SetRow(pickDateButton, 1);
         Grid.SetColumn(pickDateButton, 3);
         pickDateButton.SetBinding(Button.CommandProperty, nameof(FieldEdit.PickDateCommand));
@@ -267,7 +268,7 @@ public partial class EditPage : ContentPage
         var menuButton = new Button
         {
             Style = (Style)LookupResource("IconButtonMuted"),
-            Text = "\uE5D4"
+            Text = Icons.More
         };
         Grid.SetColumn(menuButton, 2);
         menuButton.SetBinding(Button.CommandProperty, new Binding("MenuCommand"));
